@@ -126,7 +126,7 @@ namespace PRIRETIA.ACE.APM.Server
             private string ApplicationToLunch_ = null;
             private bool LauncherRunning_ = false;
             private object LauncherLock_ = new object();
-            private ManualResetEvent LauncherEvent_ = null;
+            private AutoResetEvent LauncherEvent_ = null;
             private string PredefinedProfilesFolder_ = null;
             private string BrandingProfilesFolder_ = null;
 
@@ -1851,7 +1851,7 @@ namespace PRIRETIA.ACE.APM.Server
             {
                 if (ApplicationToLunch_ != null && !LauncherRunning_)
                 {
-                    LauncherEvent_ = new ManualResetEvent(false);
+                    LauncherEvent_ = new AutoResetEvent(false);
                     Thread launcher = new Thread(new ParameterizedThreadStart(LauncherWorker));
                     launcher.Start(ApplicationToLunch_);
                     ApplicationToLunch_ = null;
@@ -1860,7 +1860,6 @@ namespace PRIRETIA.ACE.APM.Server
                 else if (LauncherRunning_)
                 {
                     LauncherEvent_.Set();
-                    LauncherEvent_.Reset();
                 }
             }
         }
