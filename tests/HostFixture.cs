@@ -43,7 +43,7 @@ namespace PRIRETIA.ACE.APM.Server.Tests
             }
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (Manager != null)
             {
