@@ -90,6 +90,22 @@ namespace PRIRETIA.ACE.APM.Server.Tests
         }
 
         [Fact]
+        public void AnUpgradeImportsAPredefinedProfileBesideTheUsersOwnOfTheSameName()
+        {
+            Predefined("Game");
+            Start();
+            Client.DeleteNamedProfile("Game");
+            Client.CreateNamedProfile(new NamedProfileDescriptor { Name = "Game", Description = "mine", ModifiedByUser = true });
+            Settings.WriteSetting(new string[0], "Version", "2.0");
+
+            Start();
+
+            NamedProfileDescriptor[] profiles = Client.GetNamedProfiles();
+            Assert.Equal("mine", Array.Find(profiles, d => d.Name == "Game").Description);
+            Assert.Matches(@"^Game_\d{4}_\d+_\d+_\d+_\d+$", Assert.Single(profiles, d => d.Name != "Game").Name);
+        }
+
+        [Fact]
         public void CreateNamedProfileWritesTheLiveSettingsIndexesItAndMakesItsShortcut()
         {
             Start();
@@ -104,6 +120,10 @@ namespace PRIRETIA.ACE.APM.Server.Tests
             Assert.NotNull(LoadXml(Data("NamedProfilesIndex.xml")).SelectSingleNode("//NamedProfileDescriptor[Name='Mine']"));
             Assert.Contains("Start Load profilename=\"Mine\"", Text(Link("Mine")));
             Assert.Throws<InvalidOperationException>(() => CreateProfile("Mine"));
+
+            Settings.WriteSetting(new[] { "Runtime", "ProfileManager", "Win8" }, "HideProfileShortcut", "true");
+            CreateProfile("NoLink", true);
+            Assert.False(File.Exists(Link("NoLink")));
         }
 
         [Fact]
