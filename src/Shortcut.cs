@@ -59,7 +59,6 @@ namespace PRIRETIA.ACE.APM.Server
         public void Save(string linkPath)
         {
             byte[] localBasePath = Encoding.Default.GetBytes(Path_ + "\0");
-            string arguments = Arguments_ ?? string.Empty;
 
             using (BinaryWriter writer = new BinaryWriter(File.Create(linkPath)))
             {
@@ -94,8 +93,8 @@ namespace PRIRETIA.ACE.APM.Server
                 writer.Write((byte)0);
 
                 // StringData COMMAND_LINE_ARGUMENTS, then the terminal block.
-                writer.Write((ushort)arguments.Length);
-                writer.Write(Encoding.Unicode.GetBytes(arguments));
+                writer.Write((ushort)Arguments_.Length);
+                writer.Write(Encoding.Unicode.GetBytes(Arguments_));
                 writer.Write(0);
             }
         }

@@ -146,7 +146,7 @@ namespace PRIRETIA.ACE.CLI.Foundation
     public abstract class HCCAA : ICCAA, INamed
     {
         public string PersistentID { get; private set; }
-        public ProfileControllingOptions ProfileControlling { get; set; }
+        public ProfileControllingOptions ProfileControlling { get; private set; }
         public List<Feature> Features { get; } = new List<Feature>();
 
         protected HCCAA(XmlElement xml, string id)
@@ -227,7 +227,7 @@ namespace PRIRETIA.ACE.CLI.Foundation
     public class HAdapter : HCCAA, IAdapter
     {
         public string UDID { get; private set; }
-        public bool Active { get; set; }
+        public bool Active { get; private set; }
         public bool Present { get; set; }
         public List<HAspect> Aspects { get; } = new List<HAspect>();
 
@@ -368,11 +368,7 @@ namespace PRIRETIA.ACE.CLI.Foundation
 
         public void Apply(Dictionary<string, object> parameters)
         {
-            NotifyComponent handler = ComponentUpdated;
-            if (handler != null)
-            {
-                handler(new SComponent());
-            }
+            ComponentUpdated?.Invoke(new SComponent());
         }
     }
 }

@@ -116,7 +116,7 @@ namespace PRIRETIA.ACE.LOG.Foundation
 
 namespace PRIRETIA.ACE.LOG.Foundation.Private
 {
-    public enum OSVersions { WinXP_SP3, Vista, Win7, Win8 }
+    public enum OSVersions { WinXP_SP3, Win8 }
 
     public static class Utilities
     {

@@ -38,11 +38,9 @@ namespace PRIRETIA.ACE.APM.Server.Tests
             return string.Join(",", Array.ConvertAll(settings ?? new RegistrySetting[0], s => s.Name));
         }
 
-        private NamedProfileDescriptor CreateProfile(string name, bool shortcut = false)
+        private void CreateProfile(string name, bool shortcut = false)
         {
-            NamedProfileDescriptor descriptor = new NamedProfileDescriptor { Name = name, HasDesktopShortcut = shortcut };
-            Client.CreateNamedProfile(descriptor);
-            return descriptor;
+            Client.CreateNamedProfile(new NamedProfileDescriptor { Name = name, HasDesktopShortcut = shortcut });
         }
 
         [Fact]
