@@ -158,8 +158,9 @@ namespace PRIRETIA.ACE.APM.Server
             BindActionToHotkey(childNode as XmlElement);
           }
         }
-        // The handlers are reattached once all stored bindings are in place.
-        if (!EventsAssigned_)
+        // The handlers are reattached once all stored bindings are in place. The property connects
+        // again after Clean(); if the connection returns null, no handlers are attached.
+        if (!EventsAssigned_ && EventManager != null)
         {
           EventManager_.OnBindingCreated += EventManagerOnBindingCreated;
           EventManager_.OnBindingRemoved += EventManagerOnBindingRemoved;

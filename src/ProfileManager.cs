@@ -588,13 +588,12 @@ namespace PRIRETIA.ACE.APM.Server
                         rootXml.AppendChild(casteXml);
 
                         // Graphics castes also get an empty Aspect element named DisplaysManager.
-                        // It is appended to the root, not to the caste element.
                         if (caste.RefCaste.SCaste is ACE_CLI_Caste_Shared.SGraphicsCaste)
                         {
                             XmlElement aspectXml = casteXml.OwnerDocument.CreateElement(ASPECT_TAG);
                             aspectXml.SetAttribute(NAME_ATTRIBUTE, ACE_CLI_Caste_Shared.SGraphicsCaste.DisplaysManager_Name);
 
-                            rootXml.AppendChild(aspectXml);
+                            casteXml.AppendChild(aspectXml);
                         }
                     }
                 }
@@ -920,6 +919,8 @@ namespace PRIRETIA.ACE.APM.Server
             {
                 UserLoginProfile_.Xmldocument.NodeChanged -= CCCSettingsChanged;
             }
+
+            ((ACE_CLI_Foundation.IComponent)Runtime_).ComponentUpdated -= new ACE_CLI_Foundation.NotifyComponent(ProfileManager_ComponentUpdated);
         }
 
         /// <summary>
@@ -1396,6 +1397,7 @@ namespace PRIRETIA.ACE.APM.Server
             catch (Exception e)
             {
                 ACE_LOG_Foundation.LogMessages.Exception(e, "Loading predefined profile XML " + profileFile);
+                predefinedProfileXml = null;
             }
 
             return predefinedProfileXml;
@@ -1552,7 +1554,10 @@ namespace PRIRETIA.ACE.APM.Server
                         {                            
                             if (GetWindowThreadProcessId(foreGroundWindow, out proccessId) != 0)
                             {
-                                foreGroundProcessName = Process.GetProcessById(proccessId).ProcessName.ToLower();
+                                using (Process foreGroundProcess = Process.GetProcessById(proccessId))
+                                {
+                                    foreGroundProcessName = foreGroundProcess.ProcessName.ToLower();
+                                }
                             }
                             else
                             {
@@ -1607,6 +1612,8 @@ namespace PRIRETIA.ACE.APM.Server
                                 }
                             }
                         }
+
+                        proc.Dispose();
 
                         if (shouldBeClosed)
                         {

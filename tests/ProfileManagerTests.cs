@@ -286,7 +286,7 @@ namespace PRIRETIA.ACE.APM.Server.Tests
 
             Assert.Equal(new[] { "ForceDetect", "Resolution", "Samples" }, composition.SelectNodes("//Property").Cast<XmlElement>().Select(n => n.GetAttribute("name")));
             Assert.NotNull(composition.SelectSingleNode("/Composition/Caste[@name='Video']"));
-            Assert.NotNull(composition.SelectSingleNode("/Composition/Aspect[@name='DisplaysManager']"));
+            Assert.NotNull(composition.SelectSingleNode("/Composition/Caste[@name='Graphics']/Aspect[@name='DisplaysManager']"));
             Assert.Throws<InvalidOperationException>(() => Client.GetCcaaComposition(ProfileControllingOptions.LogonProfile));
         }
 
@@ -311,6 +311,7 @@ namespace PRIRETIA.ACE.APM.Server.Tests
         [Fact]
         public void RevertUserChangesInImportedProfilesImportsThemAfresh()
         {
+            PredefinedWith("Broken", "<Caste name='Graphics'>");
             Predefined("Game");
             Start();
             Client.DeleteNamedProfile("Game");
