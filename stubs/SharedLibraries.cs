@@ -13,10 +13,6 @@ namespace PRIRETIA.ACE.LOG.Foundation
 {
     public class MBRO : MarshalByRefObject
     {
-        public override object InitializeLifetimeService()
-        {
-            return null;
-        }
     }
 
     public static class LogMessages
