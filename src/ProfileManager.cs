@@ -31,7 +31,7 @@ namespace PRIRETIA.ACE.APM.Server
     public partial class ProfileManager : ACE_LOG_Foundation.MBRO, PRIRETIA.ACE.APM.Foundation.IProfileManager
     {
         #region Consts
-            private static readonly string NAEMD_PROFILES_INDEX_FILE_NAME = "NamedProfilesIndex.xml";
+            private static readonly string NAMED_PROFILES_INDEX_FILE_NAME = "NamedProfilesIndex.xml";
 
             private static readonly string LOGON_PROFILE_FILE_NAME = "WSProfiles.xml";
 
@@ -40,7 +40,7 @@ namespace PRIRETIA.ACE.APM.Server
             private static readonly string COMPOSITION_TAG = "Composition";
 
             private static readonly string APPLICATION_SHUTDOWN_EXEMPTS_TAG = "ApplicationShutdownExempts";
-            private static readonly string APPLICATIONS_SHUTDOWN_TUG = "ApplicationsShutdown";
+            private static readonly string APPLICATIONS_SHUTDOWN_TAG = "ApplicationsShutdown";
             private static readonly string IGNORE_APPLICATION_INFOCUS_TAG = "IgnoreApplicationInFocus";
 
             private static readonly string CASTE_TAG = "Caste";
@@ -123,7 +123,7 @@ namespace PRIRETIA.ACE.APM.Server
             private NamedProfileRecord CreatedNamedProfile_ = null;
             private ACE_CLI_Foundation.SAdapter CreateNamedProfileLastAdapter_ = null;
 
-            private string ApplicationToLunch_ = null;
+            private string ApplicationToLaunch_ = null;
             private bool LauncherRunning_ = false;
             private object LauncherLock_ = new object();
             private AutoResetEvent LauncherEvent_ = null;
@@ -163,7 +163,7 @@ namespace PRIRETIA.ACE.APM.Server
                 }
             }
 
-            private string BrandingdProfilesFolder
+            private string BrandingProfilesFolder
             {
                 get
                 {
@@ -203,13 +203,13 @@ namespace PRIRETIA.ACE.APM.Server
                 }
             }
 
-            private bool FirstLaunchtAfterCCCInstallOrUpgrade_ = true;
+            private bool FirstLaunchAfterCCCInstallOrUpgrade_ = true;
 
-            private bool FirstLaunchtAfterCCCInstallOrUpgrade
+            private bool FirstLaunchAfterCCCInstallOrUpgrade
             {
                 get
                 {
-                    if (FirstLaunchtAfterCCCInstallOrUpgrade_)
+                    if (FirstLaunchAfterCCCInstallOrUpgrade_)
                     {
                         string version = ACE_LOG_Foundation_Private.Settings.ReadSetting(new string[0], "Version");
 
@@ -221,7 +221,7 @@ namespace PRIRETIA.ACE.APM.Server
                         if (version != null)
                         {
                             string lastVersion = ACE_LOG_Foundation_Private.Settings.ReadSetting(APM_REG_LOCATION, "LastImportedVersion");
-                            FirstLaunchtAfterCCCInstallOrUpgrade_ = ((lastVersion == null) || (!lastVersion.Equals(version)));
+                            FirstLaunchAfterCCCInstallOrUpgrade_ = ((lastVersion == null) || (!lastVersion.Equals(version)));
                         }
                         else
                         {
@@ -229,12 +229,12 @@ namespace PRIRETIA.ACE.APM.Server
                         }
                     }
 
-                    return FirstLaunchtAfterCCCInstallOrUpgrade_;
+                    return FirstLaunchAfterCCCInstallOrUpgrade_;
                 }
 
                 set
                 {
-                    if (FirstLaunchtAfterCCCInstallOrUpgrade_ != value)
+                    if (FirstLaunchAfterCCCInstallOrUpgrade_ != value)
                     {
                         if (value)
                         {
@@ -260,7 +260,7 @@ namespace PRIRETIA.ACE.APM.Server
                         }
                     }
 
-                    FirstLaunchtAfterCCCInstallOrUpgrade_ = value;
+                    FirstLaunchAfterCCCInstallOrUpgrade_ = value;
                 }
             }
 
@@ -270,7 +270,7 @@ namespace PRIRETIA.ACE.APM.Server
                 {
                     if (NamedIndexFileLocation_ == null)
                     {
-                        NamedIndexFileLocation_ = Path.Combine(ACE_LOG_Foundation.Services.LocalAppDataPath, NAEMD_PROFILES_INDEX_FILE_NAME);
+                        NamedIndexFileLocation_ = Path.Combine(ACE_LOG_Foundation.Services.LocalAppDataPath, NAMED_PROFILES_INDEX_FILE_NAME);
                     }
 
                     return NamedIndexFileLocation_;
@@ -537,7 +537,7 @@ namespace PRIRETIA.ACE.APM.Server
                 // The backing field is set directly, not the property, so the stored version is
                 // not touched here. ImportProfiles then writes the version again in its finally
                 // block.
-                FirstLaunchtAfterCCCInstallOrUpgrade_ = true;
+                FirstLaunchAfterCCCInstallOrUpgrade_ = true;
                 ImportProfiles();
             }
         }
@@ -714,7 +714,7 @@ namespace PRIRETIA.ACE.APM.Server
 
                     if (namedProfileRecord.Descriptor.ApplicationLaunch && appliedCaste == null && appliedAdapter == null)
                     {
-                        ApplicationToLunch_ = namedProfileRecord.Descriptor.Application;
+                        ApplicationToLaunch_ = namedProfileRecord.Descriptor.Application;
                     }
 
                     Dictionary<string, object> parameters = new Dictionary<string, object>();
@@ -1002,7 +1002,7 @@ namespace PRIRETIA.ACE.APM.Server
             }
             finally
             {
-                FirstLaunchtAfterCCCInstallOrUpgrade = false;
+                FirstLaunchAfterCCCInstallOrUpgrade = false;
             }
         }
 
@@ -1015,21 +1015,21 @@ namespace PRIRETIA.ACE.APM.Server
         {
             List<string> profilesToImport = new List<string>();
 
-            if (FirstLaunchtAfterCCCInstallOrUpgrade)
+            if (FirstLaunchAfterCCCInstallOrUpgrade)
             {
-                Dictionary<string, string> predefindedProfiles = GetListOfPredefinedProfiles();
+                Dictionary<string, string> predefinedProfiles = GetListOfPredefinedProfiles();
 
-                foreach (string predefinedProfile in GetProfilesHidenByBranding())
+                foreach (string predefinedProfile in GetProfilesHiddenByBranding())
                 {
-                    if (predefindedProfiles.ContainsKey(predefinedProfile))
+                    if (predefinedProfiles.ContainsKey(predefinedProfile))
                     {
-                        predefindedProfiles.Remove(predefinedProfile);
+                        predefinedProfiles.Remove(predefinedProfile);
                     }
                 } 
 
-                foreach (string profileName in predefindedProfiles.Keys)
+                foreach (string profileName in predefinedProfiles.Keys)
                 {
-                    string profileFile = predefindedProfiles[profileName];
+                    string profileFile = predefinedProfiles[profileName];
 
                     profilesToImport.Add(profileFile);
                     AddProfileToReimportList(profileName, profileFile);
@@ -1049,11 +1049,11 @@ namespace PRIRETIA.ACE.APM.Server
         private List<string> GetReimportProfilesList()
         {
             List<string> profilesToReimport = new List<string>();
-            ACE_LOG_Foundation_Private.RegistrySetting[] prfiles = ACE_LOG_Foundation_Private.Settings.ReadSettings(REIMPORT_PROFILES_REG_LOCATION);
+            ACE_LOG_Foundation_Private.RegistrySetting[] profiles = ACE_LOG_Foundation_Private.Settings.ReadSettings(REIMPORT_PROFILES_REG_LOCATION);
 
-            if (prfiles != null)
+            if (profiles != null)
             {
-                foreach (ACE_LOG_Foundation_Private.RegistrySetting rs in prfiles)
+                foreach (ACE_LOG_Foundation_Private.RegistrySetting rs in profiles)
                 {
                     profilesToReimport.Add(rs.Value);
                 }
@@ -1067,7 +1067,7 @@ namespace PRIRETIA.ACE.APM.Server
             ACE_LOG_Foundation_Private.Settings.WriteSetting(REIMPORT_PROFILES_REG_LOCATION, predefinedProfile, predefinedProfileFile);
         }
 
-        private List<string> GetProfilesHidenByBranding()
+        private List<string> GetProfilesHiddenByBranding()
         {
             List<string> hiddenProfiles = new List<string>();
             ACE_LOG_Foundation_Private.RegistrySetting[] profiles = ACE_LOG_Foundation_Private.Settings.ReadSettings(HIDDEN_PROFILES_REG_LOCATION);
@@ -1112,9 +1112,9 @@ namespace PRIRETIA.ACE.APM.Server
                 }
             }
 
-            if (BrandingdProfilesFolder != null && Directory.Exists(BrandingdProfilesFolder))
+            if (BrandingProfilesFolder != null && Directory.Exists(BrandingProfilesFolder))
             {
-                string[] files = Directory.GetFiles(BrandingdProfilesFolder, "*.xml", SearchOption.AllDirectories);
+                string[] files = Directory.GetFiles(BrandingProfilesFolder, "*.xml", SearchOption.AllDirectories);
 
                 foreach (string f in files)
                 {
@@ -1149,8 +1149,8 @@ namespace PRIRETIA.ACE.APM.Server
                 XmlDocument predefinedProfileXml = LoadPredefinedProfileXml(profileFile);
                 if (predefinedProfileXml != null)
                 {
-                    ACE_APM_Foundation.NamedProfileDescriptor descroptor = GetPredefinedProfileDescriptor(predefinedProfileXml);
-                    if (descroptor != null)
+                    ACE_APM_Foundation.NamedProfileDescriptor descriptor = GetPredefinedProfileDescriptor(predefinedProfileXml);
+                    if (descriptor != null)
                     {
                         List<XmlElement> casteXmls;
                         // casteXmls is never null after this call, so the Count check is safe.
@@ -1170,28 +1170,28 @@ namespace PRIRETIA.ACE.APM.Server
                                     // the user modified is kept and the import is skipped.
                                     // GetPredefinedProfileDescriptor already renames the import in
                                     // that case, so normally the names do not clash here.
-                                    if (NamedProfiles_.ContainsKey(descroptor.Name))
+                                    if (NamedProfiles_.ContainsKey(descriptor.Name))
                                     {
-                                        if (!NamedProfiles_[descroptor.Name].Descriptor.ModifiedByUser)
+                                        if (!NamedProfiles_[descriptor.Name].Descriptor.ModifiedByUser)
                                         {
-                                            DeleteNamedProfile(descroptor.Name);
+                                            DeleteNamedProfile(descriptor.Name);
                                         }
                                         else
                                         {
-                                            ACE_LOG_Foundation.LogMessages.LogError("Profile importing - duplicate name " + descroptor.Name);
+                                            ACE_LOG_Foundation.LogMessages.LogError("Profile importing - duplicate name " + descriptor.Name);
                                             createProfile = false;
                                         }
                                     }
 
                                     if (createProfile)
                                     {
-                                        ProfileDocument profileDocument = new ProfileDocument(descroptor.Name);
+                                        ProfileDocument profileDocument = new ProfileDocument(descriptor.Name);
                                         namedProfileXml.Save(profileDocument.FileLocation);
 
-                                        NamedProfileRecord record = new NamedProfileRecord(descroptor);
-                                        NamedProfiles_[descroptor.Name] = record;
+                                        NamedProfileRecord record = new NamedProfileRecord(descriptor);
+                                        NamedProfiles_[descriptor.Name] = record;
 
-                                        CreateProfileShortcut(descroptor);
+                                        CreateProfileShortcut(descriptor);
 
                                         ret = true;
                                     }
@@ -1223,12 +1223,12 @@ namespace PRIRETIA.ACE.APM.Server
         private XmlDocument CreateDataOfNamedProfile(List<XmlElement> casteXmls)
         {
             XmlDocument namedProfileXml = new XmlDocument();
-            XmlElement profiledeDataXml = namedProfileXml.CreateElement(PROFILE_TAG);
-            namedProfileXml.AppendChild(profiledeDataXml);
+            XmlElement profileDataXml = namedProfileXml.CreateElement(PROFILE_TAG);
+            namedProfileXml.AppendChild(profileDataXml);
 
             foreach (XmlElement casteXml in casteXmls)
             {
-                profiledeDataXml.AppendChild(namedProfileXml.ImportNode(casteXml, true));
+                profileDataXml.AppendChild(namedProfileXml.ImportNode(casteXml, true));
             }
 
             return namedProfileXml;
@@ -1324,11 +1324,11 @@ namespace PRIRETIA.ACE.APM.Server
 
         private void ClearReimportList()
         {
-            ACE_LOG_Foundation_Private.RegistrySetting[] prfiles = ACE_LOG_Foundation_Private.Settings.ReadSettings(REIMPORT_PROFILES_REG_LOCATION);
+            ACE_LOG_Foundation_Private.RegistrySetting[] profiles = ACE_LOG_Foundation_Private.Settings.ReadSettings(REIMPORT_PROFILES_REG_LOCATION);
 
-            if (prfiles != null)
+            if (profiles != null)
             {
-                foreach (ACE_LOG_Foundation_Private.RegistrySetting rs in prfiles)
+                foreach (ACE_LOG_Foundation_Private.RegistrySetting rs in profiles)
                 {
                     RemoveFromReimportList(rs.Name);
                 }
@@ -1363,9 +1363,7 @@ namespace PRIRETIA.ACE.APM.Server
                 {
                     DateTime currentTime = DateTime.Now;
 
-                    string name2 = string.Format("{0}_{1}_{2}_{3}_{4}_{5}", descriptor.Name, currentTime.Year, currentTime.Month, currentTime.Day, currentTime.Hour, currentTime.Minute);
-
-                    descriptor.Name = name2;
+                    descriptor.Name = string.Format("{0}_{1}_{2}_{3}_{4}_{5}", descriptor.Name, currentTime.Year, currentTime.Month, currentTime.Day, currentTime.Hour, currentTime.Minute);
                 }
             }
             else if (descriptors.Count == 0)
@@ -1381,8 +1379,7 @@ namespace PRIRETIA.ACE.APM.Server
         }
 
         /// <summary>
-        /// Returns an empty XmlDocument, not null, when loading fails. Callers must therefore
-        /// handle a document with no DocumentElement.
+        /// Returns null when loading fails.
         /// </summary>
         private XmlDocument LoadPredefinedProfileXml(string profileFile)
         {
@@ -1488,8 +1485,8 @@ namespace PRIRETIA.ACE.APM.Server
         {
             if ((applicationsShutdown != null) && (applicationsShutdown.ApplicationsShutdownExempts != null))
             {
-                Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> excemptApplicationsList = GetExemptApplications(applicationsShutdown.ApplicationsShutdownExempts);
-                List<IntPtr> windowsToClose = GetListOfWindowsToClose(excemptApplicationsList, applicationsShutdown.IgnoreApplicationInFocus);
+                Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> exemptApplicationsList = GetExemptApplications(applicationsShutdown.ApplicationsShutdownExempts);
+                List<IntPtr> windowsToClose = GetListOfWindowsToClose(exemptApplicationsList, applicationsShutdown.IgnoreApplicationInFocus);
 
                 if (windowsToClose != null)
                 {
@@ -1508,12 +1505,12 @@ namespace PRIRETIA.ACE.APM.Server
         /// named thread-local slots. EnumWindows runs the callback on this same thread. The slots
         /// are freed in finally so the next call starts with no windows collected.
         /// </summary>
-        private List<IntPtr> GetListOfWindowsToClose(Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> excemptApplicationsList, bool ignoreApplicationInFocus)
+        private List<IntPtr> GetListOfWindowsToClose(Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> exemptApplicationsList, bool ignoreApplicationInFocus)
         {
             EnumWindowsProc ewp = new EnumWindowsProc(EnumerateWindows);
             List<IntPtr> listOfWindows = null;
 
-            Thread.SetData(Thread.GetNamedDataSlot("excemptApplicationsList"), excemptApplicationsList);
+            Thread.SetData(Thread.GetNamedDataSlot("exemptApplicationsList"), exemptApplicationsList);
             Thread.SetData(Thread.GetNamedDataSlot("ignoreApplicationInFocus"), ignoreApplicationInFocus);
             try
             {
@@ -1522,7 +1519,7 @@ namespace PRIRETIA.ACE.APM.Server
             }
             finally
             {
-                Thread.FreeNamedDataSlot("excemptApplicationsList");
+                Thread.FreeNamedDataSlot("exemptApplicationsList");
                 Thread.FreeNamedDataSlot("windowsToClose");
                 Thread.FreeNamedDataSlot("ignoreApplicationInFocus");
             }
@@ -1543,8 +1540,8 @@ namespace PRIRETIA.ACE.APM.Server
                     // window of that process is kept open when IgnoreApplicationInFocus is set.
                     bool ignoreApplicationInFocus = (bool)Thread.GetData(Thread.GetNamedDataSlot("ignoreApplicationInFocus"));
                     string foreGroundProcessName = string.Empty;
-                    Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> excemptApplicationsList = Thread.GetData(Thread.GetNamedDataSlot("excemptApplicationsList")) as Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt>;
-                    int proccessId = -1;
+                    Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> exemptApplicationsList = Thread.GetData(Thread.GetNamedDataSlot("exemptApplicationsList")) as Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt>;
+                    int processId = -1;
 
                     if (ignoreApplicationInFocus)
                     {
@@ -1552,9 +1549,9 @@ namespace PRIRETIA.ACE.APM.Server
 
                         if (foreGroundWindow != IntPtr.Zero)
                         {                            
-                            if (GetWindowThreadProcessId(foreGroundWindow, out proccessId) != 0)
+                            if (GetWindowThreadProcessId(foreGroundWindow, out processId) != 0)
                             {
-                                using (Process foreGroundProcess = Process.GetProcessById(proccessId))
+                                using (Process foreGroundProcess = Process.GetProcessById(processId))
                                 {
                                     foreGroundProcessName = foreGroundProcess.ProcessName.ToLower();
                                 }
@@ -1570,13 +1567,13 @@ namespace PRIRETIA.ACE.APM.Server
                         }
                     }
 
-                    proccessId = -1;
+                    processId = -1;
 
-                    // See if window belong s to excempt application
-                    if (GetWindowThreadProcessId(hWnd, out proccessId) != 0)
+                    // See if window belongs to exempt application
+                    if (GetWindowThreadProcessId(hWnd, out processId) != 0)
                     {
                         bool shouldBeClosed = true;
-                        Process proc = Process.GetProcessById(proccessId);
+                        Process proc = Process.GetProcessById(processId);
                         string applicationName = proc.ProcessName.ToLower();
 
                         if (foreGroundProcessName != string.Empty && applicationName.Equals(foreGroundProcessName))
@@ -1585,14 +1582,14 @@ namespace PRIRETIA.ACE.APM.Server
                         }
                         else
                         {
-                            foreach (string s in excemptApplicationsList.Keys)
+                            foreach (string s in exemptApplicationsList.Keys)
                             {
                                 WildCardStringMatcher matcher = new WildCardStringMatcher();
 
                                 if (matcher.Match(applicationName, s))
                                 {
                                     shouldBeClosed = false;
-                                    ACE_APM_Foundation.ApplicationShutdownExempt ex = excemptApplicationsList[s];
+                                    ACE_APM_Foundation.ApplicationShutdownExempt ex = exemptApplicationsList[s];
 
                                     // An exemption without a path matches by process name alone.
                                     // An exemption with a path also needs the process directory to
@@ -1668,7 +1665,7 @@ namespace PRIRETIA.ACE.APM.Server
                     hasTrailingAsterisk_ = true;
                 }
 
-                List<string> Segments_ = new List<string>();
+                List<string> segments = new List<string>();
                 int cp = 0;
                 StringBuilder buffer = new StringBuilder();
 
@@ -1680,7 +1677,7 @@ namespace PRIRETIA.ACE.APM.Server
                         case '*':
                             if (buffer.Length > 0)
                             {
-                                Segments_.Add(buffer.ToString());
+                                segments.Add(buffer.ToString());
                                 // offset_ is the total count of literal and '?' characters. Text
                                 // shorter than this cannot match, e.g. the pattern "a*bc" needs at
                                 // least 3 characters.
@@ -1701,37 +1698,37 @@ namespace PRIRETIA.ACE.APM.Server
 
                 if (buffer.Length > 0)
                 {
-                    Segments_.Add(buffer.ToString());
+                    segments.Add(buffer.ToString());
                     offset_ += buffer.Length;
                 }
 
-                segments_ = new string[Segments_.Count];
-                Segments_.CopyTo(segments_);
+                segments_ = new string[segments.Count];
+                segments.CopyTo(segments_);
             }
 
-            private bool Match(string text, int startPointQ, int endPoint)
+            private bool Match(string text, int startPoint, int endPoint)
             {
                 int tl = text.Length;
-                if (startPointQ > endPoint)
+                if (startPoint > endPoint)
                     return false;
 
-                int Segments_Count = segments_.Length;
-                if (Segments_Count == 0 && (hasLeadingAsterisk_ == true || hasTrailingAsterisk_ == true))
+                int segmentsCount = segments_.Length;
+                if (segmentsCount == 0 && (hasLeadingAsterisk_ == true || hasTrailingAsterisk_ == true))
                     return true;
 
                 // Empty text matches only an empty pattern. A pattern made only of '*' was already
                 // accepted above.
-                if (startPointQ == endPoint)
+                if (startPoint == endPoint)
                     return patternLength_ == 0;
                 if (patternLength_ == 0)
-                    return startPointQ == endPoint;
+                    return startPoint == endPoint;
 
-                if (startPointQ < 0)
-                    startPointQ = 0;
+                if (startPoint < 0)
+                    startPoint = 0;
                 if (endPoint > tl)
                     endPoint = tl;
 
-                int tp = startPointQ;
+                int tp = startPoint;
                 if ((endPoint - offset_) < 0) return false;
 
                 int sp = 0;
@@ -1739,7 +1736,7 @@ namespace PRIRETIA.ACE.APM.Server
                 int sl = segment.Length;
                 if (!hasLeadingAsterisk_)
                 {
-                    if (!MatchSegment(text, startPointQ, segment, 0, sl))
+                    if (!MatchSegment(text, startPoint, segment, 0, sl))
                         return false;
 
                     ++sp;
@@ -1749,7 +1746,7 @@ namespace PRIRETIA.ACE.APM.Server
                 if (segments_.Length == 1 && !hasLeadingAsterisk_ && !hasTrailingAsterisk_)
                     return tp == endPoint;
 
-                while (sp < Segments_Count)
+                while (sp < segmentsCount)
                 {
                     segment = segments_[sp];
                     int ss = segment.IndexOf('\0');
@@ -1767,7 +1764,7 @@ namespace PRIRETIA.ACE.APM.Server
                     return MatchSegment(text, endPoint - ssl, segment, 0, ssl);
                 }
 
-                return sp == Segments_Count;
+                return sp == segmentsCount;
             }
 
             private int Locate(string textString, int start, int end, string posString)
@@ -1809,37 +1806,37 @@ namespace PRIRETIA.ACE.APM.Server
             private int offset_ = 0;
         }
 
-        private Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> GetExemptApplications(Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> excemptApplicationsList)
+        private Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> GetExemptApplications(Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> exemptApplicationsList)
         {
-            Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> aplExcempt = GetAplExemptApplications();
+            Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> aplExempt = GetAplExemptApplications();
 
-            if (aplExcempt != null)
+            if (aplExempt != null)
             {
-                foreach (string name in aplExcempt.Keys)
+                foreach (string name in aplExempt.Keys)
                 {
                     string lower = name.ToLower();
-                    if (!excemptApplicationsList.ContainsKey(lower))
+                    if (!exemptApplicationsList.ContainsKey(lower))
                     {
-                        excemptApplicationsList[lower] = aplExcempt[name];
+                        exemptApplicationsList[lower] = aplExempt[name];
                     }
                 }
             }
 
-            if (!excemptApplicationsList.ContainsKey(EXPLORER))
+            if (!exemptApplicationsList.ContainsKey(EXPLORER))
             {
                 ACE_APM_Foundation.ApplicationShutdownExempt ex = new ACE_APM_Foundation.ApplicationShutdownExempt();
                 ex.FileName = EXPLORER;
-                excemptApplicationsList[EXPLORER] = ex;
+                exemptApplicationsList[EXPLORER] = ex;
             }
 
-            if (!excemptApplicationsList.ContainsKey(CCC))
+            if (!exemptApplicationsList.ContainsKey(CCC))
             {
                 ACE_APM_Foundation.ApplicationShutdownExempt ex = new ACE_APM_Foundation.ApplicationShutdownExempt();
                 ex.FileName = CCC;
-                excemptApplicationsList[CCC] = ex;
+                exemptApplicationsList[CCC] = ex;
             }
 
-            return excemptApplicationsList;
+            return exemptApplicationsList;
         }
 
         private Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> GetAplExemptApplications()
@@ -1856,12 +1853,12 @@ namespace PRIRETIA.ACE.APM.Server
         {
             lock (LauncherLock_)
             {
-                if (ApplicationToLunch_ != null && !LauncherRunning_)
+                if (ApplicationToLaunch_ != null && !LauncherRunning_)
                 {
                     LauncherEvent_ = new AutoResetEvent(false);
                     Thread launcher = new Thread(new ParameterizedThreadStart(LauncherWorker));
-                    launcher.Start(ApplicationToLunch_);
-                    ApplicationToLunch_ = null;
+                    launcher.Start(ApplicationToLaunch_);
+                    ApplicationToLaunch_ = null;
                     LauncherRunning_ = true;
                 }
                 else if (LauncherRunning_)
@@ -2184,19 +2181,19 @@ namespace PRIRETIA.ACE.APM.Server
 
         private XmlElement CreateApplicationsShutdownXml(XmlDocument xmlDoc, ACE_APM_Foundation.ApplicationsShutdown applicationsShutdown)
         {
-            XmlElement applictionsShutdownElement = xmlDoc.CreateElement(APPLICATIONS_SHUTDOWN_TUG);
+            XmlElement applicationsShutdownElement = xmlDoc.CreateElement(APPLICATIONS_SHUTDOWN_TAG);
 
             XmlElement ignoreApplicationInFocusElement = xmlDoc.CreateElement(IGNORE_APPLICATION_INFOCUS_TAG);
             ignoreApplicationInFocusElement.InnerText = applicationsShutdown.IgnoreApplicationInFocus.ToString();
-            applictionsShutdownElement.AppendChild(ignoreApplicationInFocusElement);
+            applicationsShutdownElement.AppendChild(ignoreApplicationInFocusElement);
 
-            XmlElement readApplicationShutdownExemptsElement = xmlDoc.CreateElement(APPLICATION_SHUTDOWN_EXEMPTS_TAG);
-            applictionsShutdownElement.AppendChild(readApplicationShutdownExemptsElement);
+            XmlElement applicationShutdownExemptsElement = xmlDoc.CreateElement(APPLICATION_SHUTDOWN_EXEMPTS_TAG);
+            applicationsShutdownElement.AppendChild(applicationShutdownExemptsElement);
 
             foreach (KeyValuePair<string, ACE_APM_Foundation.ApplicationShutdownExempt> kv in applicationsShutdown.ApplicationsShutdownExempts)
             {
                 XmlElement applicationElement = xmlDoc.CreateElement(APPLICATION_TAG);
-                readApplicationShutdownExemptsElement.AppendChild(applicationElement);
+                applicationShutdownExemptsElement.AppendChild(applicationElement);
 
                 if (kv.Value.FileName != null)
                 {
@@ -2213,7 +2210,7 @@ namespace PRIRETIA.ACE.APM.Server
                 }
             }
 
-            return applictionsShutdownElement;
+            return applicationsShutdownElement;
         }
 
         private XmlElement CreateLocalizedNames(XmlDocument xmlDoc, Dictionary<string, string> dictionary)
@@ -2482,7 +2479,7 @@ namespace PRIRETIA.ACE.APM.Server
                             namedProfile.Composition = compositions.ToArray();
                         }
                     }
-                    else if (element.Name == APPLICATIONS_SHUTDOWN_TUG)
+                    else if (element.Name == APPLICATIONS_SHUTDOWN_TAG)
                     {
                         namedProfile.ApplicationsShutdown = GetApplicationShutdownExempts(element);
                     }
@@ -2595,7 +2592,7 @@ namespace PRIRETIA.ACE.APM.Server
         {
             ACE_APM_Foundation.ApplicationsShutdown applicationsShutdown = null;
 
-            if (xmlElement.Name == APPLICATIONS_SHUTDOWN_TUG)
+            if (xmlElement.Name == APPLICATIONS_SHUTDOWN_TAG)
             {
                 applicationsShutdown = new ACE_APM_Foundation.ApplicationsShutdown();
 
@@ -2614,14 +2611,14 @@ namespace PRIRETIA.ACE.APM.Server
                     {
                         Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt> applications = new Dictionary<string, ACE_APM_Foundation.ApplicationShutdownExempt>();
 
-                        foreach (XmlNode receadExemptApplication in e.ChildNodes)
+                        foreach (XmlNode exemptApplication in e.ChildNodes)
                         {
-                            if (receadExemptApplication.Name == APPLICATION_TAG)
+                            if (exemptApplication.Name == APPLICATION_TAG)
                             {
                                 string fileName = null;
                                 string path = null;
 
-                                foreach (XmlNode property in receadExemptApplication.ChildNodes)
+                                foreach (XmlNode property in exemptApplication.ChildNodes)
                                 {
                                     // File names and paths are lower-cased because the window
                                     // matcher compares them against lower-cased process names and
